@@ -20,8 +20,8 @@ using System.Windows.Forms;
 
 public class TelnoTix : Form
 {
-    private const string BASE_URL = "http://203.0.113.10:8090/launcher";
-    private const string LOGIN_HOST = "203.0.113.10";
+    private static readonly string LOGIN_HOST = Environment.GetEnvironmentVariable("TELNOTIX_SERVER") ?? "203.0.113.10";
+    private static readonly string BASE_URL = "http://" + LOGIN_HOST + ":8090/launcher";
     private const int LOGIN_PORT = 2108;
 
     private static readonly Color PANEL = Color.FromArgb(215, 10, 12, 20);
