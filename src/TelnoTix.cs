@@ -375,6 +375,7 @@ public class TelnoTix : Form
                         int pct = permille / 10;
                         UI(delegate
                         {
+                            if (playEnabled) return; // progresso atrasado não sobrescreve o fim da atualização
                             bar.Value = permille;
                             Text = "Belrerex — Launcher — Instalando " + pct + "%";
                             lblInfo.Text = "Instalando: " + pct + "%  (" + Mb(cur) + " / " + Mb(totalBytes) + " MB)\r\n" + label;
