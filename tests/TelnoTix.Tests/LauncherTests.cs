@@ -33,7 +33,7 @@ public class LauncherTests : IDisposable
     {
         StopServer();
         if (Directory.Exists(served)) Directory.Delete(served, true);
-        foreach (string rel in new[] { "launcher.md5cache", "leiame.txt", "system/teste.ini", "system/teste.ini.part" })
+        foreach (string rel in new[] { "launcher.md5cache", "leiame.txt", "system/teste.ini", "system/teste.ini.part", "system/l2.started" })
             File.Delete(Path.Combine(Root, rel));
     }
 
@@ -159,7 +159,6 @@ public class LauncherTests : IDisposable
     [Fact]
     public void DownloadWithWrongMd5KeepsTheLocalFileAndWarns()
     {
-        Directory.CreateDirectory(Path.Combine(Root, "system"));
         File.WriteAllText(Path.Combine(Root, "system", "teste.ini"), "[antigo]");
         Serve(Entry("system/teste.ini", "[novo]"), "system/teste.ini", "[corrompido]");
         using (TelnoTix form = Launch())
@@ -178,5 +177,17 @@ public class LauncherTests : IDisposable
             Assert.StartsWith("Aviso: não foi possível atualizar", Info(form));
             Assert.Same(Field<Image>(form, "imgPlayBright"), Field<PictureBox>(form, "picPlay").Image);
         }
+    }
+
+    [Fact]
+    public void PlayAfterThePatchStartsTheClientInSystemAndClosesTheLauncher()
+    {
+        string started = Path.Combine(Root, "system", "l2.started");
+        TelnoTix form = Launch();
+        typeof(TelnoTix).GetMethod("OnPlay", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(form, new object[] { Field<PictureBox>(form, "picPlay"), EventArgs.Empty });
+        Pump(() => File.Exists(started) && File.ReadAllText(started).Length > 0 && !form.Visible);
+        Assert.Equal(Path.Combine(Root, "system"), File.ReadAllText(started).Trim());
+        form.Dispose();
     }
 }
