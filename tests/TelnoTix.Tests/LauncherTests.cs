@@ -183,11 +183,12 @@ public class LauncherTests : IDisposable
     public void PlayAfterThePatchStartsTheClientInSystemAndClosesTheLauncher()
     {
         string started = Path.Combine(Root, "system", "l2.started");
-        TelnoTix form = Launch();
-        typeof(TelnoTix).GetMethod("OnPlay", BindingFlags.NonPublic | BindingFlags.Instance)
-            .Invoke(form, new object[] { Field<PictureBox>(form, "picPlay"), EventArgs.Empty });
-        Pump(() => File.Exists(started) && File.ReadAllText(started).Length > 0 && !form.Visible);
+        using (TelnoTix form = Launch())
+        {
+            typeof(TelnoTix).GetMethod("OnPlay", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form, new object[] { Field<PictureBox>(form, "picPlay"), EventArgs.Empty });
+            Pump(() => File.Exists(started) && File.ReadAllText(started).Length > 0 && !form.Visible);
+        }
         Assert.Equal(Path.Combine(Root, "system"), File.ReadAllText(started).Trim());
-        form.Dispose();
     }
 }
