@@ -383,15 +383,15 @@ public class TelnoTix : Form
                     };
                     wc.DownloadProgressChanged += handler;
 
-                    Exception[] err = new Exception[] { null };
+                    Exception err = null;
                     wc.DownloadFileCompleted += delegate(object s, AsyncCompletedEventArgs a)
                     {
-                        err[0] = a.Error;
+                        err = a.Error;
                         done.Set();
                     };
                     wc.DownloadFileAsync(new Uri(BASE_URL + "/files/" + rel), tmp);
                     done.WaitOne();
-                    if (err[0] != null) throw err[0];
+                    if (err != null) throw err;
                 }
 
                 if (!Md5Of(tmp).Equals(md5, StringComparison.OrdinalIgnoreCase))
