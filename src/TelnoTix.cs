@@ -367,7 +367,7 @@ public class TelnoTix : Form
                 using (WebClient wc = NewClient())
                 using (AutoResetEvent done = new AutoResetEvent(false))
                 {
-                    DownloadProgressChangedEventHandler handler = delegate(object s, DownloadProgressChangedEventArgs a)
+                    wc.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs a)
                     {
                         long cur = needBefore + a.BytesReceived;
                         int permille = totalBytes > 0 ? (int)((cur * 1000) / totalBytes) : 0;
@@ -381,7 +381,6 @@ public class TelnoTix : Form
                             lblInfo.Text = "Instalando: " + pct + "%  (" + Mb(cur) + " / " + Mb(totalBytes) + " MB)\r\n" + label;
                         });
                     };
-                    wc.DownloadProgressChanged += handler;
 
                     Exception err = null;
                     wc.DownloadFileCompleted += delegate(object s, AsyncCompletedEventArgs a)
