@@ -363,13 +363,13 @@ public class TelnoTix : Form
                 string tmp = local + ".part";
 
                 string label = "Baixando (" + (i + 1) + "/" + toDownload.Count + "): " + rel;
-                long needBefore = baseline;
+                long receivedBefore = baseline;
                 using (WebClient wc = NewClient())
                 using (AutoResetEvent done = new AutoResetEvent(false))
                 {
                     wc.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs a)
                     {
-                        long cur = needBefore + a.BytesReceived;
+                        long cur = receivedBefore + a.BytesReceived;
                         int permille = totalBytes > 0 ? (int)((cur * 1000) / totalBytes) : 0;
                         if (permille > 1000) permille = 1000;
                         int pct = permille / 10;
@@ -401,7 +401,7 @@ public class TelnoTix : Form
                 if (File.Exists(local)) File.Delete(local);
                 File.Move(tmp, local);
                 FileInfo got = new FileInfo(local);
-                baseline = needBefore + got.Length;
+                baseline = receivedBefore + got.Length;
                 cache[rel] = new string[] { md5, got.Length.ToString(), got.LastWriteTimeUtc.Ticks.ToString() };
                 if (i % 20 == 19) SaveCache(cache);
             }
