@@ -237,7 +237,7 @@ public class TelnoTix : Form
 
     // ------------------------------------------------------------------
     // Patch incremental:
-    //  - lê md5/size/pasta do manifest e só baixa o que não confere com o md5
+    //  - lê md5/size/caminho do manifest e só baixa o que não confere com o md5
     //  - arquivos são baixados para .part, com MD5 validado antes de substituir
     //  - cache de MD5 (launcher.md5cache): no re-check não precisa re-hashear
     //    os arquivos inteiros — Length+LastWriteTime batendo = confere
@@ -253,7 +253,7 @@ public class TelnoTix : Form
                 string[] lines = File.ReadAllLines(f);
                 for (int i = 0; i < lines.Length; i++)
                 {
-                    string[] p = lines[i].Split(new char[] { ' ' }, 4); // md5 len ticks pasta
+                    string[] p = lines[i].Split(new char[] { ' ' }, 4); // md5 len ticks caminho
                     if (p.Length == 4) c[p[3]] = new string[] { p[0], p[1], p[2] };
                 }
             }
@@ -306,7 +306,7 @@ public class TelnoTix : Form
             {
                 string l = raw.Trim();
                 if (l.Length == 0) continue;
-                string[] p = l.Split(new char[] { ' ' }, 3); // md5 size pasta
+                string[] p = l.Split(new char[] { ' ' }, 3); // md5 size caminho
                 if (p.Length < 3) continue;
                 string rel = p[2].Trim();
                 if (string.Equals(Path.GetFileName(rel), self, StringComparison.OrdinalIgnoreCase)) continue;
@@ -555,7 +555,7 @@ public class TelnoTix : Form
         }
     }
 
-    // caminho local de uma pasta do manifest, ou null se sair da pasta do cliente
+    // caminho local de um arquivo do manifest, ou null se sair da pasta do cliente
     private string LocalPath(string rel)
     {
         string baseDir = Path.GetFullPath(root);
